@@ -77,16 +77,14 @@ namespace DukeAdvanceLauncher
                     g.DrawLine(pen, 0, horizon - dy, Width, horizon - dy);
                 }
             }
-            for (int i = -Columns; i <= Columns; i++)
-            {
-                // From the farthest row to a point past the window's edge.
-                float x = i * tile;
-                using (Pen pen = new Pen(Fade(Rows / 3f), _s))
+            using (Pen pen = new Pen(Fade(Rows / 3f), _s))
+                for (int i = -Columns; i <= Columns; i++)
                 {
+                    // From the farthest row to a point past the window's edge.
+                    float x = i * tile;
                     g.DrawLine(pen, cx + x / Rows, horizon + near / Rows, cx + x * 4, horizon + near * 4);
                     g.DrawLine(pen, cx + x / Rows, horizon - near / Rows, cx + x * 4, horizon - near * 4);
                 }
-            }
 
             if (PaintOver != null) PaintOver(g);
         }
