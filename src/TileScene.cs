@@ -56,15 +56,15 @@ namespace DukeAdvanceLauncher
             float near = Height * 0.5f;
             float tile = 90 * _s;
 
-            using (LinearGradientBrush glow = new LinearGradientBrush(new RectangleF(0, horizon - 60 * _s, Width, 120 * _s),
-                Color.Black, Color.Black, LinearGradientMode.Vertical))
+            RectangleF band = new RectangleF(0, horizon - 60 * _s, Width, 120 * _s);
+            using (LinearGradientBrush glow = new LinearGradientBrush(band, Color.Black, Color.Black, LinearGradientMode.Vertical))
             {
                 glow.InterpolationColors = new ColorBlend
                 {
                     Colors = new[] { Color.Black, Color.FromArgb(70, 40, 4), Color.Black },
                     Positions = new[] { 0f, 0.5f, 1f }
                 };
-                g.FillRectangle(glow, 0, horizon - 60 * _s, Width, 120 * _s);
+                g.FillRectangle(glow, band);
             }
 
             for (int k = 0; k < Rows; k++)
