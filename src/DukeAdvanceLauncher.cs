@@ -70,7 +70,8 @@ namespace DukeAdvanceLauncher
             if (Sha1(data) != RomSha1)
                 return "That is not the cartridge this build needs: Duke Nukem Advance (Europe), 8 MiB, "
                      + "SHA-1 " + RomSha1 + ". The file you picked has SHA-1 " + Sha1(data) + ".";
-            File.WriteAllBytes(RomPath, data);
+            try { File.WriteAllBytes(RomPath, data); }
+            catch (Exception e) { return "Could not save the file: " + e.Message; }
             return null;
         }
 
@@ -106,7 +107,8 @@ namespace DukeAdvanceLauncher
                 return "A GBA BIOS dump is exactly " + BiosSize + " bytes; that file has " + data.Length + ".";
             if (Sha1(data) != BiosSha1)
                 return "That BIOS dump is not the one the game expects (SHA-1 " + BiosSha1 + ").";
-            File.WriteAllBytes(BiosPath, data);
+            try { File.WriteAllBytes(BiosPath, data); }
+            catch (Exception e) { return "Could not save the file: " + e.Message; }
             return null;
         }
 
@@ -498,11 +500,14 @@ namespace DukeAdvanceLauncher
             // folder does not count.
             foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(GameFiles.GameExe)))
             {
-                try
+                using (p)
                 {
-                    if (string.Equals(p.MainModule.FileName, game, StringComparison.OrdinalIgnoreCase)) return true;
+                    try
+                    {
+                        if (string.Equals(p.MainModule.FileName, game, StringComparison.OrdinalIgnoreCase)) return true;
+                    }
+                    catch { return true; }   // denied access, so assume ours
                 }
-                catch { return true; }   // denied access, so assume ours
             }
             return false;
         }
