@@ -208,7 +208,7 @@ namespace DukeAdvanceLauncher
         private static readonly Color Good = Color.FromArgb(120, 210, 110);
         private static readonly Color Bad = Color.FromArgb(240, 110, 90);
 
-        private readonly float _s;
+        private readonly float _scale;
         private readonly IniFile _online = new IniFile("duke_online.ini");
         private readonly IniFile _pc = new IniFile("duke_pc.ini");
         private readonly TileScene _scene;
@@ -230,15 +230,15 @@ namespace DukeAdvanceLauncher
         private bool _busy;
 
         /// <summary>
-        /// Rounds to the nearest pixel. At 120 DPI (_s = 1.25), P(28) = 35.
+        /// Rounds to the nearest pixel. At 120 DPI (_scale = 1.25), P(28) = 35.
         /// </summary>
-        private int P(int v) { return (int)Math.Round(v * _s); }
+        private int P(int v) { return (int)Math.Round(v * _scale); }
 
         public LauncherForm()
         {
-            // This is the scale factor for P(). At 144 DPI _s is 1.5, so P(400) = 600.
+            // This is the scale factor for P(). At 144 DPI _scale is 1.5, so P(400) = 600.
             // AutoScaleMode.None keeps WinForms from scaling a second time.
-            using (Graphics g = CreateGraphics()) _s = g.DpiX / 96f;
+            using (Graphics g = CreateGraphics()) _scale = g.DpiX / 96f;
             AutoScaleMode = AutoScaleMode.None;
             Text = "D3D:Advance Online";
             FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -251,7 +251,7 @@ namespace DukeAdvanceLauncher
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             // 3D title behind, card on the left.
-            _scene = new TileScene(_s) { Dock = DockStyle.Fill };
+            _scene = new TileScene(_scale) { Dock = DockStyle.Fill };
             _scene.PaintOver = PaintOver;
             Controls.Add(_scene);
 

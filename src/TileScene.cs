@@ -13,7 +13,7 @@ namespace DukeAdvanceLauncher
         private const int Rows = 24;      // depth of the farthest row drawn, in tiles
         private const int Columns = 14;   // tile edges on each side of the centre line
 
-        private readonly float _s;
+        private readonly float _scale;
         private readonly Timer _timer = new Timer { Interval = 40 };
         // How far the viewer has moved into the nearest row, 0..1.
         private float _travel;
@@ -23,7 +23,7 @@ namespace DukeAdvanceLauncher
 
         public TileScene(float scale)
         {
-            _s = scale;
+            _scale = scale;
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = Color.Black;
             using (Stream png = typeof(TileScene).Assembly.GetManifestResourceStream("DukeAdvanceLauncher.logo.png"))
@@ -54,9 +54,9 @@ namespace DukeAdvanceLauncher
             float horizon = Height * 0.5f;
             // A row at depth z lies near / z from the horizon, so depth 1 is the window's edge.
             float near = Height * 0.5f;
-            float tile = 90 * _s;
+            float tile = 90 * _scale;
 
-            RectangleF band = new RectangleF(0, horizon - 60 * _s, Width, 120 * _s);
+            RectangleF band = new RectangleF(0, horizon - 60 * _scale, Width, 120 * _scale);
             using (LinearGradientBrush glow = new LinearGradientBrush(band, Color.Black, Color.Black, LinearGradientMode.Vertical))
             {
                 glow.InterpolationColors = new ColorBlend
@@ -71,13 +71,13 @@ namespace DukeAdvanceLauncher
             {
                 float z = k + 1 - _travel;
                 float dy = near / z;
-                using (Pen pen = new Pen(Fade(z), _s))
+                using (Pen pen = new Pen(Fade(z), _scale))
                 {
                     g.DrawLine(pen, 0, horizon + dy, Width, horizon + dy);
                     g.DrawLine(pen, 0, horizon - dy, Width, horizon - dy);
                 }
             }
-            using (Pen pen = new Pen(Fade(Rows / 3f), _s))
+            using (Pen pen = new Pen(Fade(Rows / 3f), _scale))
                 for (int i = -Columns; i <= Columns; i++)
                 {
                     // From the farthest row to a point past the window's edge.
