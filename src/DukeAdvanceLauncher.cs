@@ -18,6 +18,7 @@ namespace DukeAdvanceLauncher
         public const string RomName = "DukeNukemAdvance.gba";      // the cartridge dump the game loads
         public const string BiosName = "gba_bios.bin";             // a real GBA BIOS dump
         public const string GameExe = "DukeAdvanceRecomp.exe";
+        public const string LauncherExe = "DukeAdvanceLauncher.exe";
 
         // What the loader accepts: exactly one cartridge, by content rather
         // than by name.
@@ -614,7 +615,7 @@ namespace DukeAdvanceLauncher
                 SaveSettings();
                 if (restart)
                 {
-                    Process.Start(new ProcessStartInfo(Path.Combine(GameFiles.Dir, "DukeAdvanceLauncher.exe"))
+                    Process.Start(new ProcessStartInfo(Path.Combine(GameFiles.Dir, GameFiles.LauncherExe))
                         { WorkingDirectory = GameFiles.Dir, UseShellExecute = false });
                     Close();
                 }

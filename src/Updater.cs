@@ -15,7 +15,6 @@ namespace DukeAdvanceLauncher
     {
         // The key "updates" in duke_online.ini points the launcher at another feed.
         public const string FeedAddress = "http://server.briroria.com/updates/latest.json";
-        private const string LauncherExe = "DukeAdvanceLauncher.exe";
 
         [DataContract]
         public sealed class Release
@@ -91,11 +90,11 @@ namespace DukeAdvanceLauncher
                 bool restart;
                 using (ZipArchive zip = ZipFile.OpenRead(archive))
                 {
-                    restart = zip.Entries.Any(e => e.FullName.Equals(LauncherExe, StringComparison.OrdinalIgnoreCase));
+                    restart = zip.Entries.Any(e => e.FullName.Equals(GameFiles.LauncherExe, StringComparison.OrdinalIgnoreCase));
                     if (restart)
                     {
                         // A running exe can be renamed but not overwritten.
-                        string running = Path.Combine(GameFiles.Dir, LauncherExe);
+                        string running = Path.Combine(GameFiles.Dir, GameFiles.LauncherExe);
                         File.Delete(running + ".old");
                         if (File.Exists(running)) File.Move(running, running + ".old");
                     }
