@@ -416,12 +416,11 @@ namespace DukeAdvanceLauncher
         private void PaintOver(Graphics g)
         {
             if (_scene.Logo == null) return;
-            int width = P(400);
+            int width = _card.Width;
             int height = width * _scene.Logo.Height / _scene.Logo.Width;
-            // Height keeps the logo's aspect ratio, and the logo is centred in the 188-unit band
-            // above the card. At 96 DPI an 800x200 logo becomes 400x100 at y = (188 - 100) / 2 =
-            // 44.
-            g.DrawImage(_scene.Logo, new Rectangle(P(28), (P(188) - height) / 2, width, height));
+            // Height keeps the logo's aspect ratio, and the logo is centred in the band above the
+            // card. At 96 DPI an 800x200 logo becomes 400x100 at y = (188 - 100) / 2 = 44.
+            g.DrawImage(_scene.Logo, new Rectangle(_card.Left, (_card.Top - height) / 2, width, height));
         }
 
         private void RefreshFiles()
