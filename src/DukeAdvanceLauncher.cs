@@ -201,7 +201,7 @@ namespace DukeAdvanceLauncher
     // Sizes are given at 96 DPI and scaled by hand with P().
     sealed class LauncherForm : Form
     {
-        private static readonly Color Accent = Color.FromArgb(255, 186, 22);
+        internal static readonly Color Accent = Color.FromArgb(255, 186, 22);
         private static readonly Color Card = Color.FromArgb(16, 16, 20);
         private static readonly Color Field = Color.FromArgb(34, 34, 40);
         private static readonly Color Ink = Color.FromArgb(236, 234, 226);

@@ -9,7 +9,6 @@ namespace DukeAdvanceLauncher
     // The title scene: a tiled floor and ceiling running to a horizon, moving towards the viewer.
     sealed class TileScene : Control
     {
-        private static readonly Color Accent = Color.FromArgb(255, 186, 22);
         private const int Rows = 24;      // depth of the farthest row drawn, in tiles
         private const int Columns = 14;   // tile edges on each side of the centre line
 
@@ -92,7 +91,7 @@ namespace DukeAdvanceLauncher
         // The accent, dimmer with depth.
         private static Color Fade(float z)
         {
-            return Color.FromArgb((int)(230 * Math.Max(0, 1 - z / Rows)), Accent);
+            return Color.FromArgb((int)(230 * Math.Max(0, 1 - z / Rows)), LauncherForm.Accent);
         }
     }
 }
