@@ -607,7 +607,7 @@ namespace DukeAdvanceLauncher
                 // Progress<T> is created here on the UI thread, so its callback runs there and may
                 // touch the control directly.
                 Progress<double> bar = new Progress<double>(v =>
-                    _progress.Value = (int)(Math.Max(0, Math.Min(1, v)) * 1000));
+                    _progress.Value = (int)(Math.Max(0, Math.Min(1, v)) * _progress.Maximum));
                 // When restart is true, a new launcher is started and this form closes. Otherwise
                 // the form stays open and shows the new version.
                 bool restart = await Updater.ApplyAsync(_latest, bar);
